@@ -54,7 +54,7 @@ namespace Evretix.SYNO.AudioStation
                 // All three flags come from the one status, so they change together. Each raises
                 // an event only when its own value differs.
                 playerStatus = value;
-                IsPlaying = playerStatus != PlayerStatus.Paused;
+                IsPlaying = playerStatus == PlayerStatus.Playing;
                 IsPaused = playerStatus == PlayerStatus.Paused;
                 IsStopped = playerStatus == PlayerStatus.Stopped;
             }
