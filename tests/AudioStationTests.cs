@@ -89,6 +89,24 @@ public class AudioStationTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Connect_OverHttpsAcceptsAnUnsignedCertificateOnlyWhenAsked()
+    {
+        await using StubNas secure = new StubNas { Account = "admin", Password = "secret", Players = { kitchen } };
+        await secure.StartAsync(https: true);
+        string port = secure.Port.ToString();
+
+        AudioStation accepting = new AudioStation();
+        Assert.True(accepting.Connect("127.0.0.1", port, "admin", Secure("secret"), null, true, true), accepting.LastError);
+        Assert.True(accepting.Play());
+        Assert.Equal("playing", kitchen.State);
+
+        // The acceptance above is that link's own: a second one still refuses the certificate.
+        AudioStation refusing = new AudioStation();
+        Assert.False(refusing.Connect("127.0.0.1", port, "admin", Secure("secret"), null, true, false));
+        Assert.NotEmpty(refusing.LastError);
+    }
+
+    [Fact]
     public void Disconnect_EndsTheSessionAndLaterCommandsFail()
     {
         AudioStation station = Connected();
