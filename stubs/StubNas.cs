@@ -93,7 +93,10 @@ public class StubNas : IAsyncDisposable
         if (!Sessions.Contains(q["_sid"].ToString()))
             return Error(119);
         if (api == "SYNO.API.Auth" && method == "logout")
-            return Sessions.Remove(q["_sid"]) ? Ok() : Error(119);
+        {
+            Sessions.Remove(q["_sid"]);
+            return Ok();
+        }
         if (api == "SYNO.AudioStation.Cover" && method == "getsongcover")
             return Covers.TryGetValue(q["id"].ToString(), out byte[] cover) ? Results.Bytes(cover, "image/gif") : Error(100);
         if (api == "SYNO.AudioStation.RemotePlayer" && method == "list")
