@@ -109,11 +109,18 @@ public class AudioStationTests : IAsyncLifetime
     [Fact]
     public void Disconnect_EndsTheSessionAndLaterCommandsFail()
     {
+        kitchen.Index = null; // no song: the poll goes on until it is cancelled
         AudioStation station = Connected();
+        Thread.Sleep(250); // the poll is between two passes
         Assert.True(station.Disconnect());
         Assert.Empty(nas.Sessions);
         Assert.False(station.Play());
         Assert.Equal("SID not found", station.LastError);
+
+        // Connecting again polls again, while the cancelled poll is still ending.
+        kitchen.Index = 0;
+        Assert.True(Connect(station), station.LastError);
+        WaitFor(() => station.RepeatMode == Repeat.All);
     }
 
     [Fact]

@@ -319,7 +319,11 @@ namespace Evretix.SYNO.AudioStation
                     if (apiLink.Apis["SYNO.AudioStation.RemotePlayer"] is RemotePlayer remPl)
                     {
                         // Polling starts only once the link is up and the remote player API is
-                        // present.
+                        // present. Each connect polls with a worker of its own: one cancelled by
+                        // Disconnect may still be ending its pass, and one still polling stops here.
+                        if (statusUpdater.IsBusy)
+                            statusUpdater.CancelAsync();
+                        statusUpdater = new BackgroundWorker();
                         statusUpdater.WorkerSupportsCancellation = true;
                         statusUpdater.DoWork += StatusUpdater_DoWork;
                         statusUpdater.RunWorkerAsync();
