@@ -330,7 +330,7 @@ namespace Evretix.SYNO.AudioStation
 
                         LastError = string.Empty;
 
-                        List<Player> players = remPl.Players;
+                        _ = remPl.Players;
 
                         return true;
                     }
@@ -639,7 +639,7 @@ namespace Evretix.SYNO.AudioStation
                         // polling stops and does not restart by itself.
                         while (true)
                         {
-                            if (sender is BackgroundWorker && (sender as BackgroundWorker).CancellationPending)
+                            if (sender is BackgroundWorker worker && worker.CancellationPending)
                                 break;
 
                             // Status is read for whichever player is current at each pass, so a
