@@ -96,7 +96,7 @@ namespace Evretix.AudioStationController
 
         #region Header Evenements Management
 
-        private void winLogin_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void winOptions_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             DragMove();
         }
